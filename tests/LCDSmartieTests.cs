@@ -47,6 +47,17 @@ namespace ssplugin.tests
             Assert.AreEqual(expected, actual());
         }
 
+        /// <summary>Notes whether the first thread that writes a line is a background thread.</summary>
+        private class ThreadKindWriter : StringWriter
+        {
+            public bool? background;
+
+            public override void WriteLine(string value)
+            {
+                background = background ?? Thread.CurrentThread.IsBackground;
+            }
+        }
+
         [Test]
         public void startWritesDefaultsForAbsentKeys()
         {
@@ -82,12 +93,17 @@ namespace ssplugin.tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            ThreadKindWriter output = new ThreadKindWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
             LCDSmartie plugin = startPlugin(port);
             Assert.AreEqual("no server", plugin.function1("0", ""));
             Assert.AreEqual("no server", plugin.function2("0", ""));
 
             SlimServer.Program.start(playersFile, port);
             waitFor("Now Playing (1 of 3)", () => plugin.function1("0", ""));
+            Console.SetOut(console);
+            Assert.AreEqual(true, output.background, "the plug-in's thread would keep the host from exiting");
         }
 
         [Test]

@@ -66,13 +66,14 @@ namespace ssplugin
             }
 
             Thread thread = new Thread(new ThreadStart(displayNowThread));
+            thread.IsBackground = true;
             thread.Start();
         }
 
         private IPAddress host2IPAddress(String host)
         {
             IPHostEntry hostEntry = Dns.GetHostEntry(host);
-            IPAddress[] addresses = hostEntry.AddressList;
+            IPAddress[] addresses = Array.FindAll(hostEntry.AddressList, address => address.AddressFamily == AddressFamily.InterNetwork);
             if (addresses.Length > 0)
             {
                 return addresses[0];
