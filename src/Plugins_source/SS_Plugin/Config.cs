@@ -10,9 +10,7 @@ namespace ssplugin
 
         public static string getKeyValue(string section, string key)
         {
-            string valueToReturn = string.Empty;
-            valueToReturn = ini.IniReadValue(section, key);
-            return valueToReturn;
+            return ini.IniReadValue(section, key);
         }
 
         public static void writeValue(string section, string key, string value)
