@@ -11,9 +11,9 @@ namespace ssplugin
     {
         private const int minRefreshRate = 100;
 
-        private string stringData1 = "";
+        private string playerIdResponse = "";
 
-        private string stringData2 = "";
+        private string playerNameResponse = "";
 
         private string host = "127.0.0.1";
 
@@ -133,13 +133,13 @@ namespace ssplugin
                     {
                         playerId = string.Empty;
                         playerName = string.Empty;
-                        stringData1 = sendCommand(streamWriter, streamReader, "player id " + i + " ?");
-                        tokens = stringData1.Split(' ');
+                        playerIdResponse = sendCommand(streamWriter, streamReader, "player id " + i + " ?");
+                        tokens = playerIdResponse.Split(' ');
                         if (tokens.Length == 4)
                         {
                             playerId = tokens[3];
-                            stringData2 = sendCommand(streamWriter, streamReader, "player name " + i + " ?");
-                            tokens = stringData2.Split(' ');
+                            playerNameResponse = sendCommand(streamWriter, streamReader, "player name " + i + " ?");
+                            tokens = playerNameResponse.Split(' ');
                             if (tokens.Length == 4)
                             {
                                 playerName = tokens[3];
